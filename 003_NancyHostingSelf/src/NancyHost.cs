@@ -41,8 +41,9 @@ namespace Nancy.Hosting.Self
                 AuthenticationSchemeSelectorDelegate = request =>
                     request.Headers["Authorization"] == null ? AuthenticationSchemes.Anonymous : AuthenticationSchemes.Basic
             };
+            // As in Nancy's own self host, localhost is rewritten to listen on every address.
             foreach (var uri in _baseUris)
-                _listener.Prefixes.Add(uri.ToString().TrimEnd('/') + "/");
+                _listener.Prefixes.Add(uri.ToString().Replace("//localhost", "//+").TrimEnd('/') + "/");
 
             _listener.Start();
             var listener = _listener;

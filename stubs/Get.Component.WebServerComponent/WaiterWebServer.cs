@@ -19,7 +19,7 @@ namespace Get.Component.WebServerComponent.WaiterModel
         public WaiterWebServer(int port, string name, Func<string, CheckinRequest, Response> checkin, Func<string, BaseRequest, Response> checkout,
             Func<string, Response> loyalty, Func<string, Response> paymentLimits)
         {
-            _host = new NancyHost(new WaiterBootstrapper(() => new WaiterModule(name, checkin, checkout, loyalty, paymentLimits)), new Uri($"http://+:{port}/"));
+            _host = new NancyHost(new WaiterBootstrapper(() => new WaiterModule(name, checkin, checkout, loyalty, paymentLimits)), new Uri($"http://localhost:{port}/"));
             _host.Start();
         }
 

@@ -71,6 +71,7 @@ namespace Get.Front.CaldeLin.Handlers
             e.ModifiedParameters.ForEach(item => { PluginContext.Log.Warn($"[{nameof(ConfigHandler)}] - Update parametr {item}"); });
             
             PluginSettingsHelper.ModifiedParameters = e.ModifiedParameters.ToList();
+            PluginSettingsHelper.CheckModifiedParams();
         }
     }
 }
