@@ -126,6 +126,11 @@ namespace Get.Component.PluginConfigManager
         {
             lock (_sync)
             {
+                // A manager replaced by a newer one for the same file no longer reacts.
+                lock (Managers)
+                    if (Managers[_path] != this)
+                        return;
+
                 JObject file = null;
                 // An editor may leave the file half-written for a moment, so the read is retried briefly.
                 for (var attempt = 0; file == null; attempt++)

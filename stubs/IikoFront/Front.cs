@@ -189,6 +189,8 @@ namespace IikoFront
             Processor(item).OnPaymentDeleting(order, item, Cashier, this, null, this, null);
             order.PaymentItems.Remove(item);
             order.LastChangedTerminalId = Terminal.Id;
+            // A closed order is reopened to change its payments.
+            order.Status = OrderStatus.New;
             Print($"[front] payment '{item.Type.Name}' deleted from order #{order.Number}");
         });
 
@@ -282,6 +284,18 @@ namespace IikoFront
         private Order CurrentOrder() => Current ?? throw new InvalidOperationException("No current order: start one with `order <sum>`.");
 
         private Order Find(IOrder order) => (Order)GetOrderById(order.Id);
+
+        private Order Edit(IOrder order)
+        {
+            var target = Find(order);
+            if (target.InUseElsewhere > 0)
+            {
+                target.InUseElsewhere--;
+                throw new EntityAlreadyInUseException($"Order #{target.Number} is open on another terminal.");
+            }
+
+            return target;
+        }
 
         private bool IsPluginPayment(PaymentItem item) => PaymentSystems.Any(p => p.PaymentSystemKey == item.Type.PaymentSystemKey);
 
@@ -393,7 +407,7 @@ namespace IikoFront
         bool IOperationService.AddClientToOrder(IOrder order, IClient client, ICredentials credentials)
         {
             CheckCredentials(credentials);
-            var target = Find(order);
+            var target = Edit(order);
             if (!target.Customers.Contains(client.Id))
                 target.Customers.Add(client.Id);
             target.LastChangedTerminalId = Terminal.Id;
@@ -404,7 +418,7 @@ namespace IikoFront
         void IOperationService.RemoveOrderClient(IOrder order, IClient client, ICredentials credentials)
         {
             CheckCredentials(credentials);
-            var target = Find(order);
+            var target = Edit(order);
             target.Customers.Remove(client.Id);
             target.LastChangedTerminalId = Terminal.Id;
             Print($"[front] client '{client.Name}' removed from order #{target.Number}");
@@ -413,7 +427,7 @@ namespace IikoFront
         void IOperationService.ChangeEstimatedOrderGuestsCount(int count, IOrder order, ICredentials credentials)
         {
             CheckCredentials(credentials);
-            var target = Find(order);
+            var target = Edit(order);
             target.EstimatedGuestsCount = count;
             target.LastChangedTerminalId = Terminal.Id;
         }

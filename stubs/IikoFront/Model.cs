@@ -21,6 +21,8 @@ namespace IikoFront
         public Guid? GroupOrderId { get; set; }
         public Guid LastChangedTerminalId { get; set; }
         public int EstimatedGuestsCount { get; set; }
+        // How many of the next changes to the order fail, as while it is open on another terminal.
+        public int InUseElsewhere { get; set; }
 
         IReadOnlyList<Guid> IOrder.CustomerIds => Customers.ToArray();
         IReadOnlyList<IPaymentItem> IOrder.Payments => PaymentItems.ToArray();
