@@ -32,8 +32,6 @@ namespace Nancy.Bootstrapper
     {
         internal readonly List<Action<NancyContext>> Items = new();
 
-        public void AddItemToStartOfPipeline(Action<NancyContext> item) => Items.Insert(0, item);
-
         public void AddItemToEndOfPipeline(Action<NancyContext> item) => Items.Add(item);
     }
 

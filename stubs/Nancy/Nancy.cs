@@ -23,11 +23,8 @@ namespace Nancy
         public string Scheme { get; set; } = "http";
         public string HostName { get; set; }
         public int? Port { get; set; }
-        public string BasePath { get; set; } = string.Empty;
         public string Path { get; set; } = "/";
         public string Query { get; set; } = string.Empty;
-
-        public override string ToString() => $"{Scheme}://{HostName}{(Port.HasValue ? ":" + Port : string.Empty)}{BasePath}{Path}{Query}";
     }
 
     public class Request
@@ -38,8 +35,6 @@ namespace Nancy
             Url = url;
             Body = body ?? new RequestStream(null);
             Headers = headers ?? new Dictionary<string, IEnumerable<string>>();
-            UserHostAddress = ip;
-            ProtocolVersion = protocolVersion;
         }
 
         public string Method { get; }
@@ -47,8 +42,6 @@ namespace Nancy
         public string Path => Url.Path;
         public RequestStream Body { get; }
         public IDictionary<string, IEnumerable<string>> Headers { get; }
-        public string UserHostAddress { get; }
-        public string ProtocolVersion { get; }
     }
 
     public class NancyCookie
