@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Reflection;
@@ -121,6 +123,15 @@ namespace Enterprise.Tests
                 Assert.True(Said(mark, "[front] plug-in started"));
                 Assert.Single(F.PaymentSystems);
                 Assert.Equal(3, F.OrderButtons.Count);
+
+                // A sign-in that times out is reported the same way.
+                using var silent = new TcpListener(IPAddress.Loopback, 0);
+                silent.Start();
+                F.Quit();
+                mark = Configure(("BaseUrl", $"http://{silent.LocalEndpoint}"));
+                F.Start();
+                Assert.True(Said(mark, "[message error] Ошибка авторизации в сервисе QUASANIX. Проверьте наличие интернета"));
+                Assert.True(Said(mark, "[front] plug-in started"));
             }
             finally
             {
@@ -141,6 +152,16 @@ namespace Enterprise.Tests
             Assert.True(Said(mark, "[popup error] Не удалось найти или добавить гостя в заказ."));
             Assert.Null(Record(unknown));
             Assert.Empty(unknown.Customers);
+
+            // A new guest on a closed order is credited when the order closes again.
+            var closed = PaidAndClosed(300, 100);
+            var before = _till.Balance(B);
+            _till.Answers.Add(Card(B));
+            F.Button(AddGuest);
+            F.Unpay();
+            F.Close();
+            Assert.Equal(OrderStatus.Closed, closed.Status);
+            Assert.Equal(before + 15, _till.Balance(B));
         }
 
         [Fact]

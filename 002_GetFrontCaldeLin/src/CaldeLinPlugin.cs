@@ -41,8 +41,8 @@ namespace Get.Front.CaldeLin
                 ConfigHandler.ConfigManager.LogMessage += ConfigHandler.OnLogMessagePrint;
                 ConfigHandler.ConfigManager.ConfigurationChanged += ConfigHandler.OnConfigurationChanged;
 
-                // Everything added here is disposed together, so a handler registered outside this
-                // collection would outlive the plugin.
+                // Everything added here is disposed together; the handlers registered outside this
+                // collection are removed in Dispose.
                 Subs = new CompositeDisposable
                 {
                     PluginContext.Operations.RegisterPaymentSystem(PaymentProcessor),
@@ -120,6 +120,10 @@ namespace Get.Front.CaldeLin
                 // Subs stays null when the constructor failed before creating it, so Dispose has
                 // to tolerate that.
                 Subs?.Dispose();
+                AppDomain.CurrentDomain.UnhandledException -= OnUnhandledException;
+                if (ConfigHandler.ConfigManager is null) return;
+                ConfigHandler.ConfigManager.LogMessage -= ConfigHandler.OnLogMessagePrint;
+                ConfigHandler.ConfigManager.ConfigurationChanged -= ConfigHandler.OnConfigurationChanged;
             }
             catch (Exception ex)
             {

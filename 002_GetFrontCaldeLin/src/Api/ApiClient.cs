@@ -90,6 +90,7 @@ namespace Get.Front.CaldeLin.Api
             }
             catch (Exception ex) when (ex is InvalidOperationException
                 or HttpRequestException
+                or TaskCanceledException
                 or AggregateException)
             {
                 PluginContext.Log.Error(ex);

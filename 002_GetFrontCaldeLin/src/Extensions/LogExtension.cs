@@ -38,6 +38,6 @@ internal static class LogExtension
     internal static void Error(this ILog log, Exception ex, string source, string message = "")
     {
         if (!string.IsNullOrEmpty(message)) log.Error($"[{source}] - {message}");
-        log.Error(PluginSettingsHelper.FullLog ? $"[{source}] - {ex}" : $"[{source}] - {ex.Message}");
+        log.Error(PluginSettingsHelper.FullLog ? $"[{source}] - {ex}" : $"[{source}] - {ex?.Message}");
     }
 }

@@ -81,6 +81,9 @@ internal class OrderHandler
                             "Get.Front.CaldeLin");
                         return false;
                     }
+
+                    // The refunded record starts again as an open order with a fresh transaction.
+                    customData = customData with { OrderSended = false, OrderClosed = false, TotalBonuses = 0, TransactionId = Guid.NewGuid(), WriteOffBonuses = 0 };
                 }
 
                 CustomDataHandler.Remove(order.Id);
@@ -89,7 +92,7 @@ internal class OrderHandler
             os ??= PluginContext.Operations;
 
             // When a guest is replaced, the existing record is reused, so TransactionId and the
-            // bonus totals carry over and only the guest and order fields change.
+            // bonus totals of an open order carry over and only the guest and order fields change.
             customData = customData is not null
                 ? customData with
                 {
