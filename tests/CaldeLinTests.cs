@@ -104,7 +104,7 @@ namespace Enterprise.Tests
         }
 
         [Fact]
-        public void Job01_StartRegistersAllSignsInAndKeepsRunningAfterFailedSignIn()
+        public void StartRegistersAllSignsInAndKeepsRunningAfterFailedSignIn()
         {
             var mark = Restart();
             Assert.Single(F.PaymentSystems);
@@ -141,7 +141,7 @@ namespace Enterprise.Tests
         }
 
         [Fact]
-        public void Job02_AddGuestButtonAttachesAKnownGuestOnly()
+        public void AddGuestButtonAttachesAKnownGuestOnly()
         {
             var order = Attach(200, A);
             Assert.Equal(A, Guest(order));
@@ -165,7 +165,7 @@ namespace Enterprise.Tests
         }
 
         [Fact]
-        public void Job03_BalanceButtonShowsTheBonusesAvailableForTheOrder()
+        public void BalanceButtonShowsTheBonusesAvailableForTheOrder()
         {
             var order = Attach(1000, B);
             var mark = Mark();
@@ -174,7 +174,7 @@ namespace Enterprise.Tests
         }
 
         [Fact]
-        public void Job04_DetachButtonRemovesRecordClientAndPayment()
+        public void DetachButtonRemovesRecordClientAndPayment()
         {
             var order = Attach(200, A);
             _till.Answers.Add("50");
@@ -188,7 +188,7 @@ namespace Enterprise.Tests
         }
 
         [Fact]
-        public void Job05_PaymentScreenShowsBonusesAndAFailureCancelsTheMove()
+        public void PaymentScreenShowsBonusesAndAFailureCancelsTheMove()
         {
             var order = Attach(200, A);
             var mark = Mark();
@@ -212,7 +212,7 @@ namespace Enterprise.Tests
         }
 
         [Fact]
-        public void Job06_AddedPaymentIsClampedToTheLimitFromQuasanix()
+        public void AddedPaymentIsClampedToTheLimitFromQuasanix()
         {
             var order = Attach(300, A);
             var mark = Mark();
@@ -230,7 +230,7 @@ namespace Enterprise.Tests
         }
 
         [Fact]
-        public void Job07_PayingWritesTheBonusesOffInQuasanix()
+        public void PayingWritesTheBonusesOffInQuasanix()
         {
             var before = _till.Balance(A);
             var order = PaidAndClosed(300, 100);
@@ -241,7 +241,7 @@ namespace Enterprise.Tests
         }
 
         [Fact]
-        public void Job08_ClosingWithoutPluginPaymentReportsZeroWrittenOff()
+        public void ClosingWithoutPluginPaymentReportsZeroWrittenOff()
         {
             var order = Attach(200, A);
             var before = _till.Balance(A);
@@ -253,7 +253,7 @@ namespace Enterprise.Tests
         }
 
         [Fact]
-        public void Job09_DeletingThePaymentCancelsTheWriteOffAndKeepsTheGuest()
+        public void DeletingThePaymentCancelsTheWriteOffAndKeepsTheGuest()
         {
             var before = _till.Balance(A);
             var order = PaidAndClosed(300, 100);
@@ -268,7 +268,7 @@ namespace Enterprise.Tests
         }
 
         [Fact]
-        public void Job10_ReturningThePaymentCancelsTheWriteOffAndDropsTheGuest()
+        public void ReturningThePaymentCancelsTheWriteOffAndDropsTheGuest()
         {
             var before = _till.Balance(A);
             var order = PaidAndClosed(300, 100);
@@ -281,7 +281,7 @@ namespace Enterprise.Tests
         }
 
         [Fact]
-        public void Job11_DeletingASentOrderCancelsItInQuasanix()
+        public void DeletingASentOrderCancelsItInQuasanix()
         {
             var order = Attach(200, A);
             var before = _till.Balance(A);
@@ -294,7 +294,7 @@ namespace Enterprise.Tests
         }
 
         [Fact]
-        public void Job12_SplitOrdersGetTheGuestAndTheSourceRecordGoes()
+        public void SplitOrdersGetTheGuestAndTheSourceRecordGoes()
         {
             var source = Attach(300, A);
             F.Split(2);
@@ -305,7 +305,7 @@ namespace Enterprise.Tests
         }
 
         [Fact]
-        public void Job13_OrderClosedWhileQuasanixIsDownIsSentFromThePluginsMenu()
+        public void OrderClosedWhileQuasanixIsDownIsSentFromThePluginsMenu()
         {
             var order = Attach(200, A);
             var mark = Mark();
@@ -328,7 +328,7 @@ namespace Enterprise.Tests
         }
 
         [Fact]
-        public void Job14_SettingsChangesWarnApplyThePinAndSignInAgain()
+        public void SettingsChangesWarnApplyThePinAndSignInAgain()
         {
             var mark = Configure(("WaiterPort", _till.WaiterPort + 1), ("Pin", "4321"), ("BaseUrl", $"http://127.0.0.1:{NancyTests.FreePort()}"));
             try
@@ -344,7 +344,7 @@ namespace Enterprise.Tests
         }
 
         [Fact]
-        public void Job15_WaiterServerChecksInReportsBonusesAndChecksOut()
+        public void WaiterServerChecksInReportsBonusesAndChecksOut()
         {
             var order = F.Order(300);
             using var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{_till.WaiterPort}/CaldeLin/orders/") };
@@ -372,7 +372,7 @@ namespace Enterprise.Tests
         }
 
         [Fact]
-        public void Job16_UnloadingDisposesAllItRegistered()
+        public void UnloadingDisposesAllItRegistered()
         {
             var order = Attach(200, A);
             var mark = Mark();
