@@ -46,8 +46,7 @@ namespace Get.Front.CaldeLin.Api
         private static void InitializeHttpClient(String url = "")
         {
             url = String.IsNullOrEmpty(url) ? Helpers.PluginSettingsHelper.BaseUrl : url;
-            var lastSash = url.LastIndexOf("/");
-            if (url.EndsWith("/")) url = url.Remove(lastSash);
+            if (url.EndsWith("/")) url = url.Remove(url.LastIndexOf("/"));
             if (!Uri.TryCreate(url, UriKind.Absolute, out Uri? uri))
             {
                 PluginContext.Log.Error($"Failed to get uri from string {url}. Will use default value: {ConfigHandler.BaseUrl.Value}");

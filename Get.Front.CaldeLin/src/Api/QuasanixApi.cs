@@ -42,9 +42,7 @@ namespace Get.Front.CaldeLin.Api
         /// </summary>
         private static async Task<AuthorizeResponse> AuthorizeAsync(string clientSecret)
         {
-            var response = await ApiClient.RequestAsync<AuthorizeResponse>("/identityserver/connect/token", RequestType.POST, RequestHelper.AuthorizeBody(clientSecret));
-
-            return response;
+            return await ApiClient.RequestAsync<AuthorizeResponse>("/identityserver/connect/token", RequestType.POST, RequestHelper.AuthorizeBody(clientSecret));
         }
 
         /// <summary>
@@ -55,12 +53,10 @@ namespace Get.Front.CaldeLin.Api
             // Signs in first if needed; throws only when that sign-in also fails.
             if (_notAuthorized) throw new AuthorizeException("Failed to log in to the external QUASANIX service.");
 
-            var response = await ApiClient.RequestAsync<CalculateResponse?>(
+            return await ApiClient.RequestAsync<CalculateResponse?>(
                 "/loyaltyservice/v1/api/loyalty/calculate",
                 RequestType.POST,
                 RequestHelper.JsonFormat(calculateRequest));
-
-            return response;
         }
 
         /// <summary>
@@ -72,12 +68,10 @@ namespace Get.Front.CaldeLin.Api
 
             // False may mean a 404 or a failed request as well as a negative answer from the
             // service.
-            var response = await ApiClient.RequestAsync<bool>(
+            return await ApiClient.RequestAsync<bool>(
                 "/tngintegrationservice/v1/api/loyalty/food-bonus",
                 RequestType.POST,
                 RequestHelper.JsonFormat(aquireRequest));
-
-            return response;
         }
         #endregion
 
@@ -89,12 +83,10 @@ namespace Get.Front.CaldeLin.Api
             if (_notAuthorized) throw new AuthorizeException("Failed to log in to the external QUASANIX service.");
 
             // As with AquireAsync, false also covers 404 and transport failure.
-            var response = await ApiClient.RequestAsync<bool>(
+            return await ApiClient.RequestAsync<bool>(
                 "/tngintegrationservice/v1/api/bill/cancel",
                 RequestType.POST,
                 RequestHelper.JsonFormat(cancelAquireRequest));
-
-            return response;
         }
     }
 }

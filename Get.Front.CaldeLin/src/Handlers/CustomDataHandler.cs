@@ -55,9 +55,7 @@ namespace Get.Front.CaldeLin.Handlers
             {
                 PluginContext.Operations.TryRemoveCustomData(customDataName);
             }
-            var orderGuid = JsonConvert.SerializeObject(customData);
-            
-            PluginContext.Operations.AddOrUpdateCustomData(customDataName, orderGuid);
+            PluginContext.Operations.AddOrUpdateCustomData(customDataName, JsonConvert.SerializeObject(customData));
 
 
             if (PluginSettingsHelper.FullLog)
@@ -125,8 +123,7 @@ namespace Get.Front.CaldeLin.Handlers
 
             // Only records of closed orders are returned; open-order records are read but dropped
             // here.
-            customDatas = customDatas.Where(d => d.OrderClosed).ToList();
-            return customDatas;
+            return customDatas.Where(d => d.OrderClosed).ToList();
         }
     }
 }

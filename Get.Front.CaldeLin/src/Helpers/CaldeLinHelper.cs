@@ -135,7 +135,7 @@ namespace Get.Front.CaldeLin.Helpers
             try
             {
                 // At the moment of payment in the iiko order, there are no discounts yet, so no write-offs will be made, but the transaction will be recorded for QUASANIX analytics.
-                var send = QuasanixApi.AquireAsync(
+                return QuasanixApi.AquireAsync(
                     new AquireRequest
                     {
                         UserId = customData.QuasanixClient.UserId,
@@ -143,8 +143,6 @@ namespace Get.Front.CaldeLin.Helpers
                         RedeemBonuses = 0,
                         Reference = customData.TransactionId
                     }).ConfigureAwait(false).GetAwaiter().GetResult();
-
-                return send;
             }
             catch (Exception ex)
             {

@@ -496,9 +496,7 @@ namespace Get.Front.CaldeLin.Processors
                 if (PluginContext.Operations.GetHostTerminal().Id != order.LastChangedTerminalId)
                     return;
 
-                bool canceled = CaldeLinHelper.CancelAquier(customData);
-
-                if (!canceled)
+                if (!CaldeLinHelper.CancelAquier(customData))
                 {
                     PluginContext.Log.Error($"Return payment result is null.");
                     throw new PaymentActionFailedException("Ошибка возврата. Обратитесь в техническую поддержку.");

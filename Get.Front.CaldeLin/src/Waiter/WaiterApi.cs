@@ -94,7 +94,7 @@ namespace Get.Front.CaldeLin.Waiter
                     return new Response { StatusCode = HttpStatusCode.NoContent };
 
                 // Only bonuses are offered; the deposit is always reported as zero.
-                var response = new PaymentLimitsResponse { DepositSum = 0, BonusSum = (decimal)calcResponse.TotalRedeemBonuses };
+                var response = new PaymentLimitsResponse { DepositSum = 0, BonusSum = calcResponse.TotalRedeemBonuses };
 
                 PluginContext.Log.Info($"Response to iikoWaiter: {JsonConvert.SerializeObject(response)}");
                 return new Response { StatusCode = HttpStatusCode.OK, ContentType = "application/json", Contents = StreamConvertHelper.GetStringContents(response) };
@@ -126,7 +126,7 @@ namespace Get.Front.CaldeLin.Waiter
 
                 var response = new LoyaltyResponse
                 {
-                    UserWallets = new List<UserWallet> { new UserWallet { Balance = (decimal)calcResponse.TotalRedeemBonuses, Name = "CaldeLin Client" } }
+                    UserWallets = new List<UserWallet> { new UserWallet { Balance = calcResponse.TotalRedeemBonuses, Name = "CaldeLin Client" } }
                 };
 
                 PluginContext.Log.Info($"Response to iikoWaiter: {JsonConvert.SerializeObject(response)}");
